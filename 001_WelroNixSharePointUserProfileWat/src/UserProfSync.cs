@@ -73,10 +73,8 @@ namespace WelroNix.SharePoint.UserProfileWatch
                     // contained in another listed name also matches.
                     if (ProfileFields.Contains(propChange.ProfileProperty.Name))
                     {
-                        // Throws if the changed property now has no value, which ends retrieval
-                        // for all remaining changes.
-                        Debug.WriteLine("--> User " + propChange.AccountName + " Property: " + propChange.ProfileProperty.Name + " type " + propChange.ChangeType.ToString() + " value " + propChange.ChangedUser[propChange.ProfileProperty.Name.ToString()].Value.ToString());
-                        TraceLogger.LogMessage("--> User " + propChange.AccountName + " Property: " + propChange.ProfileProperty.Name + " type " + propChange.ChangeType.ToString() + " value " + propChange.ChangedUser[propChange.ProfileProperty.Name.ToString()].Value.ToString());
+                        Debug.WriteLine("--> User " + propChange.AccountName + " Property: " + propChange.ProfileProperty.Name + " type " + propChange.ChangeType.ToString() + " value " + Convert.ToString(propChange.ChangedUser[propChange.ProfileProperty.Name.ToString()].Value));
+                        TraceLogger.LogMessage("--> User " + propChange.AccountName + " Property: " + propChange.ProfileProperty.Name + " type " + propChange.ChangeType.ToString() + " value " + Convert.ToString(propChange.ChangedUser[propChange.ProfileProperty.Name.ToString()].Value));
                         //put the changed user profile in hashtable
                         changedUsers.Add(propChange.AccountName, propChange.ChangedUser);
                     }
@@ -122,8 +120,7 @@ namespace WelroNix.SharePoint.UserProfileWatch
                     if (filename == string.Empty)
                     {
                         Debug.WriteLine("Filename is empty");
-                        // An empty picture URL stops the whole loop, not just this user.
-                        return;
+                        continue;   // get to the next one
                     }
 
                     try
@@ -178,9 +175,9 @@ namespace WelroNix.SharePoint.UserProfileWatch
             using (MemoryStream memoryStream = new MemoryStream())
             {
                 Debug.WriteLine("Profile.Name: " + profile["PreferredName"].Value.ToString());
-                // Written before the upload, so the stream is read from its current position; Add
-                // is given the stream as left after saving.
+                // Rewound after saving, as Add reads the stream from its current position.
                 image.Save(memoryStream, ImageFormat.Jpeg);
+                memoryStream.Position = 0;
                 Debug.WriteLine(string.Format("Write {0}{1}", profile.ID, ".jpg"));
                 string filename = string.Format("{0}{1}", profile.ID, ".jpg");
                 // Overwrite is true, so a rerun replaces the earlier profile-id file.

@@ -11,7 +11,6 @@ using System.Xml;
 using Microsoft.Win32;
 using Microsoft.SharePoint;
 using Microsoft.SharePoint.Administration;
-using Microsoft.Office.Server.Audience;
 using Microsoft.Office.Server.UserProfiles;
 using Microsoft.Office.Server;
 
