@@ -65,16 +65,21 @@ namespace WelroNix.SharePoint.UserProfileWatch.Tests
             return folder;
         }
 
-        /// <summary>Runs one of the stand-in consoles from the build folder; returns its exit code and output.</summary>
-        public static int Run(string exe, out string output, params string[] args)
+        /// <summary>Starts one of the stand-in consoles from the build folder.</summary>
+        public static Process Start(string exe, params string[] args)
         {
-            var info = new ProcessStartInfo("mono", "\"" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, exe) + "\" " + string.Join(" ", Array.ConvertAll(args, a => "\"" + a + "\"")))
+            return Process.Start(new ProcessStartInfo("mono", "\"" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, exe) + "\" " + string.Join(" ", Array.ConvertAll(args, a => "\"" + a + "\"")))
             {
                 UseShellExecute = false,
                 RedirectStandardOutput = true,
                 RedirectStandardError = true
-            };
-            using (Process process = Process.Start(info))
+            });
+        }
+
+        /// <summary>Runs one of the stand-in consoles to its end; returns its exit code and output.</summary>
+        public static int Run(string exe, out string output, params string[] args)
+        {
+            using (Process process = Start(exe, args))
             {
                 var error = process.StandardError.ReadToEndAsync();
                 output = process.StandardOutput.ReadToEnd() + error.Result;
@@ -87,6 +92,33 @@ namespace WelroNix.SharePoint.UserProfileWatch.Tests
         {
             Trace.Listeners.Remove(listener);
             Directory.Delete(Folder, true);
+        }
+    }
+
+    /// <summary>The SQL Server stand-in on a free loopback port, recording into its own file.</summary>
+    sealed class SqlServer : IDisposable
+    {
+        readonly string store = Path.GetTempFileName();
+        readonly Process process;
+        public readonly string ConnectionString;
+
+        public SqlServer()
+        {
+            process = Farm.Start("sqlserver.exe", "0", store);
+            string port = process.StandardOutput.ReadLine().Split(':')[1];
+            ConnectionString = "Server=127.0.0.1," + port + ";Database=SODMatrix;User ID=sync;Password=secret";
+        }
+
+        public string[] Documents
+        {
+            get { return File.ReadAllLines(store); }
+        }
+
+        public void Dispose()
+        {
+            process.Kill();
+            process.Dispose();
+            File.Delete(store);
         }
     }
 }

@@ -27,10 +27,9 @@ namespace WelroNix.SharePoint.UserProfileWatch
             StringBuilder sb = new StringBuilder();
             sb.Append("\r\n\r\nManually runs the ACC User Profile Update process.\r\n\r\nParameters:");
             sb.Append("\r\n\r\n-url <url to central administration>");
-            // The help text lists -connection, but the run reads the key "connectionstring".
             sb.Append("\r\n\t[-queryinterval <change log query in minutes. Default is 60 minutes.>");
             sb.Append("\r\n\t[-profilefields <comma delimited list of profile fields (use the internal name)>");
-            sb.Append("\r\n\t[-connection <sql connection string>");
+            sb.Append("\r\n\t[-connectionstring <sql connection string>");
             return sb.ToString();
         }
 
