@@ -133,12 +133,12 @@ namespace Microsoft.SharePoint
         /// <summary>Writes what the stream holds from its current position.</summary>
         public SPFile Add(string urlOfFile, Stream file, bool overwrite)
         {
-            var added = new SPFile(web, new Uri(folderUrl, urlOfFile));
-            string path = StandInState.PathOf(new Uri(folderUrl, urlOfFile));
+            var url = new Uri(folderUrl, urlOfFile);
+            string path = StandInState.PathOf(url);
             if (!overwrite && File.Exists(path)) throw new IOException("A file with the name " + urlOfFile + " already exists.");
             Directory.CreateDirectory(Path.GetDirectoryName(path));
             using (var target = File.Create(path)) file.CopyTo(target);
-            return added;
+            return new SPFile(web, url);
         }
     }
 
