@@ -26,7 +26,7 @@ namespace WelroNix.SharePoint.UserProfileWatch.Tests
             using (var farm = new Farm())
             {
                 string alicePhotos = farm.Photo("alice", 400, 200);
-                string bobPhotos = farm.Photo("bob", 50, 50);
+                string bobPhotos = farm.Photo("bob", 100, 50);
                 Guid alice = farm.Profile("alice", "PreferredName=Alice Anderson", "PictureURL=http://my.example/personal/alice/Photos/alice.png");
                 Guid bob = farm.Profile("bob", "PreferredName=Bob Brown", "PictureURL=/personal/bob/Photos/bob.png");
                 farm.Change("alice", "PictureURL", 10);

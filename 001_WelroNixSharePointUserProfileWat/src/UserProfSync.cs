@@ -69,9 +69,8 @@ namespace WelroNix.SharePoint.UserProfileWatch
                     // Keeps only the first qualifying change per account so each user is processed
                     // once per run.
                     if(changedUsers.Contains(propChange.AccountName)) continue;   
-                    // Substring test on the comma-free field text, so a property whose name is
-                    // contained in another listed name also matches.
-                    if (ProfileFields.Contains(propChange.ProfileProperty.Name))
+                    // Only a property named exactly in the comma-separated field list matches.
+                    if (Array.IndexOf(ProfileFields.Split(','), propChange.ProfileProperty.Name) >= 0)
                     {
                         Debug.WriteLine("--> User " + propChange.AccountName + " Property: " + propChange.ProfileProperty.Name + " type " + propChange.ChangeType.ToString() + " value " + Convert.ToString(propChange.ChangedUser[propChange.ProfileProperty.Name.ToString()].Value));
                         TraceLogger.LogMessage("--> User " + propChange.AccountName + " Property: " + propChange.ProfileProperty.Name + " type " + propChange.ChangeType.ToString() + " value " + Convert.ToString(propChange.ChangedUser[propChange.ProfileProperty.Name.ToString()].Value));
@@ -87,7 +86,7 @@ namespace WelroNix.SharePoint.UserProfileWatch
         }
 
         /// <summary>
-        /// Images of 100 pixels or more in either dimension are shrunk to fit inside 100 by 100.
+        /// Images of more than 100 pixels in either dimension are shrunk to fit inside 100 by 100.
         /// </summary>
         public void UpdateImage()
         {
@@ -131,14 +130,14 @@ namespace WelroNix.SharePoint.UserProfileWatch
                         using (var web = site.RootWeb)
                         {
                             SPFile file = web.GetFile(filename);
-                            inImage = System.Drawing.Image.FromStream(file.OpenBinaryStream());
-                            // A photo already 100 by 100 is shrunk again on every later change
-                            // because the test uses >=.
-                            if (inImage.Height >= intHeight || inImage.Width >= intWidth)
+                            using (Stream fileStream = file.OpenBinaryStream())
+                            using (inImage = System.Drawing.Image.FromStream(fileStream))
                             {
-                                // The original image is not disposed after being replaced here.
-                                inImage = resizeImage(inImage, new Size(intWidth, intHeight));
-                                RenameImage(inImage, file, profile);
+                                if (inImage.Height > intHeight || inImage.Width > intWidth)
+                                {
+                                    using (inImage = resizeImage(inImage, new Size(intWidth, intHeight)))
+                                        RenameImage(inImage, file, profile);
+                                }
                             }
                         }
                     }
