@@ -1,6 +1,7 @@
 extern alias ProfileSync;
 using System;
 using System.Collections.Specialized;
+using System.Data.SqlClient;
 using System.Linq;
 using Xunit;
 using StsAdm = ProfileSync::WelroNix.SharePoint.UserProfileWatch.StsAdm;
@@ -59,14 +60,14 @@ namespace WelroNix.SharePoint.UserProfileWatch.Tests
         }
 
         [Fact]
-        public void AConnectionThatCannotOpenIsLoggedAndTheCommandSucceeds()
+        public void AConnectionThatCannotOpenIsLoggedAndFailsTheCommand()
         {
             using (var farm = new Farm())
             {
                 farm.Profile("alice", "WorkPhone=555-0101");
                 farm.Change("alice", "WorkPhone", 10);
 
-                RunSync("Server=127.0.0.1,1;Database=SODMatrix;User ID=sync;Password=secret;Connect Timeout=2");
+                Assert.Throws<SqlException>(() => RunSync("Server=127.0.0.1,1;Database=SODMatrix;User ID=sync;Password=secret;Connect Timeout=2"));
 
                 Assert.Contains("Error posting to database", farm.Traces);
             }

@@ -67,11 +67,12 @@ namespace WelroNix.SharePoint.UserProfileWatch.Tests
         public void JobsWithoutTheirFieldsPropertyLogTheErrorAndRunWithTheFallbacks()
         {
             using (var farm = new Farm())
+            using (var sql = new SqlServer())
             {
                 farm.Profile("alice", "WorkPhone=555-0101");
                 farm.Change("alice", "WorkPhone", 10);
                 Store(new ImageJob("WelroNix Profile Image Job", CentralAdmin));
-                Store(new SyncJob("ACC Profile Sync Job", CentralAdmin), "ACC_ConnectionString", "Server=127.0.0.1,1;User ID=sync;Password=secret;Connect Timeout=2");
+                Store(new SyncJob("ACC Profile Sync Job", CentralAdmin), "ACC_ConnectionString", sql.ConnectionString);
 
                 string output = RunTimer();
 

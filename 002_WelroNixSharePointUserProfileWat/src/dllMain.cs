@@ -220,10 +220,8 @@ namespace WelroNix.SharePoint.UserProfileWatch
                     //drop in the change if we know it is not already in the collection
                     if (changedUsers.Contains(pc.AccountName) == false)
                     {
-                        // A plain substring test on the comma-separated list, so a property whose
-                        // name is part of a listed name also passes, e.g. "Phone" inside
-                        // "WorkPhone".
-                        if (ProfileFields.Contains(pc.ProfileProperty.Name))
+                        // Only a property named exactly in the comma-separated list passes.
+                        if (Array.IndexOf(ProfileFields.Split(','), pc.ProfileProperty.Name) >= 0)
                         {
 
                             // Reads the property's current value from the profile, not the value
@@ -251,8 +249,8 @@ namespace WelroNix.SharePoint.UserProfileWatch
         /// </summary>
         public void UpdateExternalResource()
         {
-            // Any failure stops the remaining users and is only logged; users already sent stay
-            // sent, and nothing is retried on the next run.
+            // Any failure stops the remaining users, is logged and fails the run; users already
+            // sent stay sent.
             try
             {
                 TraceLogger.LogMessage("ACC Profile Sync Timer Job: Opening database connection.");
@@ -291,6 +289,7 @@ namespace WelroNix.SharePoint.UserProfileWatch
             {
                 Debug.WriteLine(String.Format("Error posting to database: {0}", ex.Message));
                 TraceLogger.LogMessage(String.Format("Error posting to database: {0}", ex.Message), TraceSeverity.CriticalEvent);
+                throw;
             }
         }
 
@@ -344,11 +343,11 @@ namespace WelroNix.SharePoint.UserProfileWatch
             }
             catch (Exception ex)
             {
-                Debug.WriteLine(String.Format("ACC Profile Sync Timer Job Error writing XML.", ex.Message));
+                Debug.WriteLine(String.Format("ACC Profile Sync Timer Job Error writing XML: {0}", ex.Message));
                 TraceLogger.LogMessage("ACC Profile Sync Timer Job Error writing XML.", TraceSeverity.High);
                 TraceLogger.LogMessage(ex.Message, TraceSeverity.High);
+                throw;
             }
-            // If writing fails, whatever was written so far is returned and still sent.
             return sb.ToString();
         }
 

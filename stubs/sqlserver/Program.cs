@@ -1,7 +1,8 @@
 // Stands in for SQL Server: speaks as much TDS 7.4 as Mono's SqlClient needs for part 002 (PRELOGIN
 // without encryption, LOGIN7 with any SQL login, RPC calls). Each call of prcSharepoint_UpdateEmployee
 // has its Xml parameter updateInfo appended to the output file, one document a line, as the xml type
-// stores it (no declaration, no formatting); any other procedure gets an error back.
+// stores it (no declaration, no formatting); a document that is not well-formed XML, or any other
+// procedure, gets an error back.
 // Usage: mono sqlserver.exe <port, 0 for a free one> <output file>
 using System;
 using System.Collections.Generic;
@@ -11,6 +12,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading;
+using System.Xml;
 using System.Xml.Linq;
 
 static class Program
@@ -111,8 +113,17 @@ static class Program
         }
         if (document == null)
             return Error("Procedure " + Procedure + " expects parameter '@updateInfo'.").Concat(Done(0xFE, 2)).ToArray();
+        XDocument parsed;
+        try
+        {
+            parsed = XDocument.Parse(document);
+        }
+        catch (XmlException ex)
+        {
+            return Error("XML parsing: " + ex.Message).Concat(Done(0xFE, 2)).ToArray();
+        }
         lock (store)
-            File.AppendAllText(store, XDocument.Parse(document).Root.ToString(SaveOptions.DisableFormatting) + Environment.NewLine);
+            File.AppendAllText(store, parsed.Root.ToString(SaveOptions.DisableFormatting) + Environment.NewLine);
         return Done(0xFE, 0);
     }
 
