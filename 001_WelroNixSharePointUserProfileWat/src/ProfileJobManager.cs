@@ -1,7 +1,9 @@
 using System;
+using System.Collections.Generic;
 using Microsoft.SharePoint;
 using Microsoft.SharePoint.ApplicationPages;
 using Microsoft.SharePoint.Administration;
+using Microsoft.SharePoint.Utilities;
 using System.Web.UI.WebControls;
 
 namespace WelroNix.SharePoint.UserProfileWatch
@@ -21,8 +23,8 @@ namespace WelroNix.SharePoint.UserProfileWatch
         protected override void OnLoad(EventArgs e)
         {
             // Set before the postback check so the job deletes and updates on submit are also
-            // allowed.
-            SPContext.Current.Web.AllowUnsafeUpdates = true;
+            // allowed, when the postback carries the page's valid form digest.
+            SPContext.Current.Web.AllowUnsafeUpdates = !IsPostBack || SPUtility.ValidateFormDigest();
 
             // On postback keep what the user entered instead of reloading defaults.
             if (IsPostBack) return;
@@ -51,8 +53,9 @@ namespace WelroNix.SharePoint.UserProfileWatch
         {
             SPWebApplication webApp = SPContext.Current.Site.WebApplication;
             // Removes every job with this title, so a save never leaves duplicates and "False"
-            // simply leaves none.
-            foreach (SPJobDefinition job in webApp.JobDefinitions)
+            // simply leaves none; deletes from a copy, as the collection may not change while
+            // it is enumerated.
+            foreach (SPJobDefinition job in new List<SPJobDefinition>(webApp.JobDefinitions))
                 if (job.Title == Globals.JobName) job.Delete();
 
             if (JobStatusList.SelectedValue == "True")

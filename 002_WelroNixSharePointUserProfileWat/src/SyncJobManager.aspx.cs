@@ -1,8 +1,10 @@
 using System;
+using System.Collections.Generic;
 using System.Web.UI.WebControls;
 using Microsoft.SharePoint;
 using Microsoft.SharePoint.Administration;
 using Microsoft.SharePoint.ApplicationPages;
+using Microsoft.SharePoint.Utilities;
 
 
 using Microsoft.Office.Server;
@@ -22,8 +24,9 @@ namespace WelroNix.SharePoint.UserProfileWatch
 
         protected override void OnLoad(EventArgs e)
         {
-            // Allows the job changes that this page writes to be saved during a GET request.
-            SPContext.Current.Web.AllowUnsafeUpdates = true;
+            // Allows the job changes that this page writes to be saved during a GET request, and on
+            // a postback only when it carries the page's valid form digest.
+            SPContext.Current.Web.AllowUnsafeUpdates = !IsPostBack || SPUtility.ValidateFormDigest();
             if (IsPostBack)   
                 return;
 
@@ -63,9 +66,9 @@ namespace WelroNix.SharePoint.UserProfileWatch
             SPWebApplication wa = SPContext.Current.Site.WebApplication;
 
             //REMOVE EXISTING JOBS
-            foreach (SPJobDefinition job in wa.JobDefinitions)
+            // Deletes from a copy, as the collection itself may not change while it is enumerated.
+            foreach (SPJobDefinition job in new List<SPJobDefinition>(wa.JobDefinitions))
             {
-                // Deleting while iterating the collection being enumerated.
                 if (job.Title == WelroNix.SharePoint.UserProfileWatch.Globals.JobName)
                     job.Delete();
             }

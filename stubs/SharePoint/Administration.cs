@@ -89,6 +89,7 @@ namespace Microsoft.SharePoint.Administration
         /// <summary>Stores the job as lines of "key value"; string properties as "property key=value".</summary>
         public void Update()
         {
+            CheckRequest();
             string folder = Path.Combine(StandInState.Folder, "jobs");
             Directory.CreateDirectory(folder);
             if (storedPath == null) storedPath = Path.Combine(folder, Guid.NewGuid() + ".txt");
@@ -103,7 +104,15 @@ namespace Microsoft.SharePoint.Administration
 
         public void Delete()
         {
+            CheckRequest();
             File.Delete(storedPath);
+        }
+
+        /// <summary>Within a web request, a change needs the current web's AllowUnsafeUpdates or a valid form digest.</summary>
+        private static void CheckRequest()
+        {
+            if (System.Web.HttpContext.Current != null && !SPContext.Current.Web.AllowUnsafeUpdates && !Microsoft.SharePoint.Utilities.SPUtility.ValidateFormDigest())
+                throw new InvalidOperationException("The security validation for this page is invalid.");
         }
 
         /// <summary>Every stored job of the farm, each created through its own class's parameterless constructor.</summary>

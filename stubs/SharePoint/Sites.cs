@@ -170,7 +170,7 @@ namespace Microsoft.SharePoint
         }
     }
 
-    /// <summary>Site and web of the current request.</summary>
+    /// <summary>Site and web of the current request, one pair a request.</summary>
     public class SPContext
     {
         private SPContext(SPSite site)
@@ -181,7 +181,11 @@ namespace Microsoft.SharePoint
 
         public static SPContext Current
         {
-            get { return new SPContext(new SPSite(HttpContext.Current.Request.Url.AbsoluteUri)); }
+            get
+            {
+                var items = HttpContext.Current.Items;
+                return (SPContext)(items["SPContext"] ?? (items["SPContext"] = new SPContext(new SPSite(HttpContext.Current.Request.Url.AbsoluteUri))));
+            }
         }
 
         public SPSite Site { get; private set; }
@@ -194,6 +198,15 @@ namespace Microsoft.SharePoint.Utilities
 {
     public static class SPUtility
     {
+        /// <summary>A random value of this web host's run, which another site cannot read from its pages.</summary>
+        internal static readonly string FormDigest = Guid.NewGuid().ToString("N");
+
+        /// <summary>Whether the request posts the form digest that the host's pages render.</summary>
+        public static bool ValidateFormDigest()
+        {
+            return HttpContext.Current.Request.Form["__REQUESTDIGEST"] == FormDigest;
+        }
+
         public static string GetFullUrl(SPSite site, string url)
         {
             return site.Url.GetLeftPart(UriPartial.Authority) + url;
@@ -203,8 +216,15 @@ namespace Microsoft.SharePoint.Utilities
 
 namespace Microsoft.SharePoint.ApplicationPages
 {
+    /// <summary>Renders the form digest as the central administration master page does.</summary>
     public class GlobalAdminPageBase : System.Web.UI.Page
     {
+        protected override void OnPreRender(EventArgs e)
+        {
+            base.OnPreRender(e);
+            ClientScript.RegisterHiddenField("__REQUESTDIGEST", Microsoft.SharePoint.Utilities.SPUtility.FormDigest);
+        }
+
         protected void RedirectToOperationsPage()
         {
             Response.Redirect("/_admin/operations.aspx");
