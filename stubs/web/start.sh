@@ -9,7 +9,7 @@ port=$1
 : "${SHAREPOINT_STATE:?names no state folder}"
 web=$(mktemp -d)
 mkdir -p "$web/root/_admin" "$web/root/bin"
-cp "$top"/001_*/*.aspx "$top"/002_*/*.aspx "$web/root/_admin/"
+cp "$top"/UserProfileWatch.*/*.aspx "$web/root/_admin/"
 for dll in SharePoint.StandIn WelroNix.SharePoint.Diagnostics WelroNix.SharePoint.UserProfileWatch.PhotoUpdate WelroNix.SharePoint.UserProfileWatch.ProfileSync; do
   cp "$top/bin/$dll.dll" "$web/root/bin/"
 done
