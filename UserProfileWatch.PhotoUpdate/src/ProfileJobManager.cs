@@ -67,19 +67,19 @@ namespace WelroNix.SharePoint.UserProfileWatch
                 // values.
                 mSchedule.Interval = Convert.ToInt32(IntervalMinutesDropDownList.SelectedValue);
 
-                UserProfSyncJob tnJob = new UserProfSyncJob(Globals.JobName, webApp);
-                tnJob.Schedule = mSchedule;
+                UserProfSyncJob timerJob = new UserProfSyncJob(Globals.JobName, webApp);
+                timerJob.Schedule = mSchedule;
                 try
                 {
                     // Add throws on a duplicate key; the job is new here, so the key is normally
                     // absent.
-                    tnJob.Properties.Add(Globals.WelroNix_ProfileJobFields, UPSyncFields.Text);
+                    timerJob.Properties.Add(Globals.WelroNix_ProfileJobFields, UPSyncFields.Text);
                 }
                 catch (Exception)
                 {
                     //it's probably fine; exists already         
                 }
-                tnJob.Update();
+                timerJob.Update();
             }
              
             // The redirect runs whether or not a job was created.

@@ -42,7 +42,7 @@ namespace WelroNix.SharePoint.UserProfileWatch
             // Minutes of change log to read back; with no queryinterval, changes from the last 60
             // minutes are scanned.
             int pollFrequency = 60;
-            string _settingsId = Globals.WelroNix_ProfileFields;
+            string profileFields = Globals.WelroNix_ProfileFields;
 
             StringBuilder sb = new StringBuilder();
 
@@ -59,7 +59,7 @@ namespace WelroNix.SharePoint.UserProfileWatch
             // The site is disposed after both steps, and only its web application is used.
             using (var spSite = new SPSite(keyValues["url"].ToString()))
             {
-                var profSync = new UserProfSync(_settingsId, pollFrequency, spSite.WebApplication);
+                var profSync = new UserProfSync(profileFields, pollFrequency, spSite.WebApplication);
                 profSync.RetrieveUserProfileChanges();
                 // Retrieval must come first; UpdateImage only processes users collected by it.
                 profSync.UpdateImage();

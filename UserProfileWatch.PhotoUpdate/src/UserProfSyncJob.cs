@@ -38,7 +38,7 @@ namespace WelroNix.SharePoint.UserProfileWatch
 
         public override void Execute(Guid targetInstanceId)
         {
-            string _settingsId = Globals.WelroNix_ProfileJobFields; 
+            string profileFields = Globals.WelroNix_ProfileJobFields; 
             // Fallback used only if reading the schedule below fails.
             int pollInterval = 30;
             Debug.WriteLine("WelroNix Profile Sync Timer Job: Begin Execute.");
@@ -46,13 +46,13 @@ namespace WelroNix.SharePoint.UserProfileWatch
             try
             {
                 //Load settings
-                _settingsId = this.Properties[Globals.WelroNix_ProfileJobFields].ToString();
+                profileFields = this.Properties[Globals.WelroNix_ProfileJobFields].ToString();
                 // Ties the query window to the run interval so each run covers the time since the
                 // previous one.
                 pollInterval = ((SPMinuteSchedule)this.Schedule).Interval;
 
-                Debug.WriteLine(string.Format("WelroNix Profile Sync Timer Job, Fields: {0}, Interval {1}",_settingsId, pollInterval.ToString()));
-                TraceLogger.LogMessage(string.Format("WelroNix Profile Sync Timer Job, Fields: {0}, Interval {1}", _settingsId, pollInterval.ToString()));
+                Debug.WriteLine(string.Format("WelroNix Profile Sync Timer Job, Fields: {0}, Interval {1}",profileFields, pollInterval.ToString()));
+                TraceLogger.LogMessage(string.Format("WelroNix Profile Sync Timer Job, Fields: {0}, Interval {1}", profileFields, pollInterval.ToString()));
             }
             catch (Exception ex)
             {
@@ -62,7 +62,7 @@ namespace WelroNix.SharePoint.UserProfileWatch
                 TraceLogger.LogMessage(ex.Message, TraceLogging.TraceSeverity.Error);
             }
             //Retrieve the image changes
-            UserProfSync profSync = new UserProfSync(_settingsId, pollInterval, this.WebApplication);
+            UserProfSync profSync = new UserProfSync(profileFields, pollInterval, this.WebApplication);
             profSync.RetrieveUserProfileChanges();
             profSync.UpdateImage();
         }

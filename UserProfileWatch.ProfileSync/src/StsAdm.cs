@@ -65,7 +65,7 @@ namespace WelroNix.SharePoint.UserProfileWatch
         {
             // The default window here is 60 minutes, while the scheduled job defaults to 30.
             int nMinutes = 60;
-            string strChanges = Globals.ACC_ProfileFields;
+            string profileFields = Globals.ACC_ProfileFields;
             string strConnection = Globals.ConnectionString;
             StringBuilder sb = new StringBuilder();
 
@@ -78,9 +78,9 @@ namespace WelroNix.SharePoint.UserProfileWatch
                 sb.AppendFormat("Using default query interval: {0}", nMinutes.ToString());
                 
             if (keyValues.ContainsKey("profilefields"))
-                strChanges = keyValues["profilefields"].ToString();
+                profileFields = keyValues["profilefields"].ToString();
             else
-                sb.AppendFormat("Using default field list: {0}", strChanges);
+                sb.AppendFormat("Using default field list: {0}", profileFields);
             
             if (keyValues.ContainsKey("connectionstring"))
                 strConnection = keyValues["connectionstring"].ToString();
@@ -93,7 +93,7 @@ namespace WelroNix.SharePoint.UserProfileWatch
             try
             {
 
-                UserProfSync ups = new UserProfSync(strChanges, nMinutes, site.WebApplication);
+                UserProfSync ups = new UserProfSync(profileFields, nMinutes, site.WebApplication);
                 ups.sqlConnection = strConnection;
                 ups.RetrieveUserProfileChanges();
                 ups.UpdateExternalResource();

@@ -63,11 +63,11 @@ namespace WelroNix.SharePoint.UserProfileWatch
         {
            
             //GET TIMER SERVICE
-            SPWebApplication wa = SPContext.Current.Site.WebApplication;
+            SPWebApplication webApp = SPContext.Current.Site.WebApplication;
 
             //REMOVE EXISTING JOBS
             // Deletes from a copy, as the collection itself may not change while it is enumerated.
-            foreach (SPJobDefinition job in new List<SPJobDefinition>(wa.JobDefinitions))
+            foreach (SPJobDefinition job in new List<SPJobDefinition>(webApp.JobDefinitions))
             {
                 if (job.Title == WelroNix.SharePoint.UserProfileWatch.Globals.JobName)
                     job.Delete();
@@ -82,7 +82,7 @@ namespace WelroNix.SharePoint.UserProfileWatch
                 schedule.EndSecond = 59;
                 schedule.Interval = Convert.ToInt32(IntervalMinutesDropDownList.SelectedValue);
 
-                UserProfSyncJob timerJob = new UserProfSyncJob(WelroNix.SharePoint.UserProfileWatch.Globals.JobName, wa);
+                UserProfSyncJob timerJob = new UserProfSyncJob(WelroNix.SharePoint.UserProfileWatch.Globals.JobName, webApp);
                 timerJob.Schedule = schedule;
 
                 try

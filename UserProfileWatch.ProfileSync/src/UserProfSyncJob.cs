@@ -74,7 +74,7 @@ namespace WelroNix.SharePoint.UserProfileWatch
             int nMinutes = 30;
             // Fallback is the property key name itself, not a field list, so a failed property
             // read leaves a string that matches no real profile field.
-            string strChanges = Globals.ACC_ProfileJobFields;
+            string profileFields = Globals.ACC_ProfileJobFields;
 
             Debug.WriteLine("ACC Profile Sync Timer Job: Begin Execute.");
             TraceLogger.LogMessage("ACC Profile Sync Timer Job: Begin Execute.");
@@ -82,14 +82,14 @@ namespace WelroNix.SharePoint.UserProfileWatch
             try
             {
                 //Get the values from the job properties
-                strChanges = Properties[Globals.ACC_ProfileJobFields].ToString();
+                profileFields = Properties[Globals.ACC_ProfileJobFields].ToString();
                 // The change window equals the schedule interval, so each run looks back exactly
                 // one interval. With a 15-minute schedule, a run at 10:15 covers changes since
                 // 10:00.
                 nMinutes = ((Schedule as SPMinuteSchedule).Interval);
 
-                Debug.WriteLine(String.Format("ACC Profile Sync Timer Job, Fields: {0}, Interval {1}", strChanges, nMinutes.ToString()));
-                TraceLogger.LogMessage(String.Format("ACC Profile Sync Timer Job, Fields: {0}, Interval {1}", strChanges, nMinutes.ToString()));
+                Debug.WriteLine(String.Format("ACC Profile Sync Timer Job, Fields: {0}, Interval {1}", profileFields, nMinutes.ToString()));
+                TraceLogger.LogMessage(String.Format("ACC Profile Sync Timer Job, Fields: {0}, Interval {1}", profileFields, nMinutes.ToString()));
             }
             catch (Exception ex)
             {
@@ -101,7 +101,7 @@ namespace WelroNix.SharePoint.UserProfileWatch
             }
 
             //Create an instance of the syncronization job
-            UserProfSync ups = new UserProfSync(strChanges, nMinutes,WebApplication);
+            UserProfSync ups = new UserProfSync(profileFields, nMinutes,WebApplication);
 
             //set the sql connect string
             ups.sqlConnection = Properties[Globals.ACC_ConnectionString].ToString();
@@ -181,28 +181,28 @@ namespace WelroNix.SharePoint.UserProfileWatch
             TraceLogger.LogMessage("ACC Profile Sync Timer Job: Starting Retrieve");
 
             // Profile manager bound to the service context of the job's web application.
-            UserProfileManager UPM = new UserProfileManager(ServerContext.GetContext(webApp));
+            UserProfileManager profileMgr = new UserProfileManager(ServerContext.GetContext(webApp));
 
             //look back however long 
             DateTime dtPrevious = DateTime.UtcNow.Subtract(TimeSpan.FromMinutes(_changeAge));
             // Change token built from a point in time, so the query starts at the window edge
             // rather than at a stored token.
-            UserProfileChangeToken fsc = new UserProfileChangeToken(dtPrevious);
+            UserProfileChangeToken changeToken = new UserProfileChangeToken(dtPrevious);
 
             //Instantiate a change query abject From the Product
-            UserProfileChangeQuery scq = new UserProfileChangeQuery(false, true);
+            UserProfileChangeQuery changeQuery = new UserProfileChangeQuery(false, true);
             //Set the time
-            scq.ChangeTokenStart = fsc;
+            changeQuery.ChangeTokenStart = changeToken;
             //Choose the change type we want to monitor
-            scq.UserProfile = true;
+            changeQuery.UserProfile = true;
             // Both single- and multi-value property changes are requested so that either kind of
             // field in the list is caught.
-            scq.SingleValueProperty = true;
-            scq.MultiValueProperty = true;
+            changeQuery.SingleValueProperty = true;
+            changeQuery.MultiValueProperty = true;
 
 
             //Returns the changes for the query
-            UserProfileChangeCollection changeColl = UPM.GetChanges(scq);
+            UserProfileChangeCollection changeColl = profileMgr.GetChanges(changeQuery);
 
             Debug.WriteLine(string.Format("User Profile Sync found {0} changes.", changeColl.Count.ToString()));
 
@@ -215,23 +215,23 @@ namespace WelroNix.SharePoint.UserProfileWatch
                 if (change is UserProfilePropertyValueChange)
                 {
                     //PropertyChange holds the profile and list changes
-                    UserProfilePropertyValueChange pc = (UserProfilePropertyValueChange)change;
+                    UserProfilePropertyValueChange propChange = (UserProfilePropertyValueChange)change;
 
                     //drop in the change if we know it is not already in the collection
-                    if (changedUsers.Contains(pc.AccountName) == false)
+                    if (changedUsers.Contains(propChange.AccountName) == false)
                     {
                         // Only a property named exactly in the comma-separated list passes.
-                        if (Array.IndexOf(ProfileFields.Split(','), pc.ProfileProperty.Name) >= 0)
+                        if (Array.IndexOf(ProfileFields.Split(','), propChange.ProfileProperty.Name) >= 0)
                         {
 
                             // Reads the property's current value from the profile, not the value
                             // carried by the change record.
-                            Debug.WriteLine(string.Format("--> User {0} Property: {1} type {2} value {3}", pc.AccountName, pc.ProfileProperty.Name, pc.ChangeType.ToString(), Convert.ToString(pc.ChangedUser[pc.ProfileProperty.Name.ToString()].Value)));
-                            TraceLogger.LogMessage(string.Format("--> User {0} Property: {1} type {2} value {3}", pc.AccountName, pc.ProfileProperty.Name, pc.ChangeType.ToString(), Convert.ToString(pc.ChangedUser[pc.ProfileProperty.Name.ToString()].Value)));
+                            Debug.WriteLine(string.Format("--> User {0} Property: {1} type {2} value {3}", propChange.AccountName, propChange.ProfileProperty.Name, propChange.ChangeType.ToString(), Convert.ToString(propChange.ChangedUser[propChange.ProfileProperty.Name.ToString()].Value)));
+                            TraceLogger.LogMessage(string.Format("--> User {0} Property: {1} type {2} value {3}", propChange.AccountName, propChange.ProfileProperty.Name, propChange.ChangeType.ToString(), Convert.ToString(propChange.ChangedUser[propChange.ProfileProperty.Name.ToString()].Value)));
                         
                             // add the Account Name as the key and the UserProfile Object as the
                             // thing we are looking for
-                            changedUsers.Add(pc.AccountName, pc.ChangedUser);
+                            changedUsers.Add(propChange.AccountName, propChange.ChangedUser);
                             
                         }
                     }
@@ -268,15 +268,15 @@ namespace WelroNix.SharePoint.UserProfileWatch
                         TraceLogger.LogMessage(string.Format("ACC Profile Sync Timer Job Update User: {0}", item.Key));
                         // The XML is built again from the live profile, so it reflects the values
                         // at send time.
-                        string xmlDiffGram = ProcessXML(ProfileFields,(UserProfile)item.Value);
+                        string updateXml = ProcessXML(ProfileFields,(UserProfile)item.Value);
                         using (SqlCommand command = new SqlCommand())
                         {
                             command.Connection = connection;
                             command.CommandType = CommandType.StoredProcedure;
                             command.CommandText = sqlProc;
-                            SqlParameter updateParamutm = command.Parameters.Add(
+                            SqlParameter updateParam = command.Parameters.Add(
                             "updateInfo", SqlDbType.Xml);
-                            updateParamutm.Value = xmlDiffGram;
+                            updateParam.Value = updateXml;
                             command.ExecuteNonQuery();
                         }
                     }
