@@ -102,7 +102,7 @@ namespace WelroNix.SharePoint.UserProfileWatch
             finally
             {
                 if (site != null)
-                    ((IDisposable)site).Dispose();
+                    site.Dispose();
             }
            
 
